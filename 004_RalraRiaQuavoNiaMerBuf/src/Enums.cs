@@ -39,6 +39,34 @@ public enum MerBufSectionFlags : uint
     RunLengthEncoded = 1 << 1
 }
 
+public enum MerBufType : byte
+{
+    None = 0,
+    Bool,
+    Int8,
+    UInt8,
+    Int16,
+    UInt16,
+    Int32,
+    UInt32,
+    Int64,
+    UInt64,
+    Float32,
+    Float64,
+    Decimal,
+    Guid,
+    DateTime,
+    DateTimeOffset,
+    TimeSpan,
+    Int128,
+    UInt128,
+    Enum,
+    String,
+    Bytes,
+    Struct,
+    Array
+}
+
 public enum MerBufVersion : byte
 {
     Unknown = 0,

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using RalraRia.QuavoNia.MerBuf;
 
 /// <summary>
@@ -7,6 +8,11 @@ using RalraRia.QuavoNia.MerBuf;
 /// </summary>
 public static class MerBuf
 {
+    public static byte[] Write(uint rowCount, IEnumerable<MerBufColumnData> columns, MerBufWriterOptions? options = null, IReadOnlyDictionary<string, byte[]>? metadata = null)
+    {
+        return RalraRia.QuavoNia.MerBuf.MerBuf.Write(rowCount, columns, options, metadata);
+    }
+
     public static byte[] Write(MerBufDocument document, MerBufWriterOptions? options = null)
     {
         return RalraRia.QuavoNia.MerBuf.MerBuf.Write(document, options);

@@ -56,7 +56,7 @@ public sealed class MerBufColumnData
 
         // String and binary inputs are copied so later changes to the caller's list do not alter
         // the column.
-        return new MerBufColumnData(new MerBufVariableColumnMarshaller<string>(definition, values, copyValues: true));
+        return new MerBufColumnData(new MerBufVariableColumnMarshaller<string>(definition, values, clonePayloads: true));
     }
 
     public static MerBufColumnData FromBinary(MerBufColumnDefinition definition, IReadOnlyList<byte[]?> values)
@@ -66,7 +66,7 @@ public sealed class MerBufColumnData
             throw new ArgumentException($"Column '{definition.Name}' must be of type {MerBufType.Bytes} or {MerBufType.Struct}", nameof(definition));
         }
 
-        return new MerBufColumnData(new MerBufVariableColumnMarshaller<byte[]>(definition, values, copyValues: true));
+        return new MerBufColumnData(new MerBufVariableColumnMarshaller<byte[]>(definition, values, clonePayloads: true));
     }
 
     /// <summary>
@@ -79,7 +79,7 @@ public sealed class MerBufColumnData
             throw new ArgumentException($"Column '{definition.Name}' must be of type {MerBufType.Bytes} or {MerBufType.Struct}", nameof(definition));
         }
 
-        return new MerBufColumnData(new MerBufVariableColumnMarshaller<byte[]>(definition, values, copyValues: false));
+        return new MerBufColumnData(new MerBufVariableColumnMarshaller<byte[]>(definition, values, clonePayloads: false));
     }
 
     /// <summary>
@@ -113,7 +113,7 @@ public sealed class MerBufColumnData
             throw new ArgumentException($"Column '{definition.Name}' must be an array with element type {MerBufType.Bytes} or {MerBufType.Struct}.", nameof(definition));
         }
 
-        return new MerBufColumnData(new MerBufBinaryArrayColumnMarshaller(definition, values, copyValues: true));
+        return new MerBufColumnData(new MerBufBinaryArrayColumnMarshaller(definition, values, clonePayloads: true));
     }
 
     internal static MerBufColumnData FromArrayBinaryOwned(MerBufColumnDefinition definition, IReadOnlyList<IEnumerable<byte[]?>?> values)
@@ -123,7 +123,7 @@ public sealed class MerBufColumnData
             throw new ArgumentException($"Column '{definition.Name}' must be an array with element type {MerBufType.Bytes} or {MerBufType.Struct}.", nameof(definition));
         }
 
-        return new MerBufColumnData(new MerBufBinaryArrayColumnMarshaller(definition, values, copyValues: false));
+        return new MerBufColumnData(new MerBufBinaryArrayColumnMarshaller(definition, values, clonePayloads: false));
     }
 
     public T[] GetValues<T>() where T : unmanaged

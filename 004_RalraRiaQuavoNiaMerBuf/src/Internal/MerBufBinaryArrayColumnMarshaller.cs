@@ -134,13 +134,13 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
                 return new ColumnSpan(
                     _definition,
                     Category,
-                    precomputed: null,
-                    singleValue: false,
-                    runLengthEncoded: false,
+                    data: null,
+                    isOmitted: false,
+                    useRunLengthEncoding: false,
                     uncompressedLength: singleLength,
-                    requiresMaterializationForCompression: false,
-                    expectedCompressedLength: singleLength,
-                    writeAction: destination =>
+                    isPooled: false,
+                    dataLength: singleLength,
+                    copyAction: destination =>
                     {
                         if (singleNull)
                         {
@@ -210,13 +210,13 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
             return new ColumnSpan(
                 _definition,
                 Category,
-                precomputed: null,
-                singleValue: false,
-                runLengthEncoded: false,
+                data: null,
+                isOmitted: false,
+                useRunLengthEncoding: false,
                 uncompressedLength: length,
-                requiresMaterializationForCompression: false,
-                expectedCompressedLength: length,
-                writeAction: destination =>
+                isPooled: false,
+                dataLength: length,
+                copyAction: destination =>
                 {
                     var offset = 0;
                     for (var i = 0; i < _rows.Length; i++)

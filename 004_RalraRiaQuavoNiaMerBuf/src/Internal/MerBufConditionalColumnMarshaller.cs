@@ -45,7 +45,7 @@ internal static class MerBufArrayEncodingHelpers
 /// <summary>
 /// Encodes a column whose rows are arrays of fixed-size values, with nullable rows.
 /// </summary>
-internal sealed class MerBufFixedArrayColumnMarshaller<T> : IMerBufColumnMarshaller where T : unmanaged
+internal sealed class MerBufFixedArrayColumnMarshaller<T> : IMerBufColumnMarshaller where T : struct
 {
     private readonly MerBufColumnDefinition _definition;
     private readonly T[][] _rows;

@@ -108,14 +108,14 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
             if (_values.Length == 0)
             {
                 var empty = Array.Empty<byte>();
-                return new ColumnSpan(_definition, Category, empty, singleValue: _definition.HasDefault, runLengthEncoded: false, uncompressedLength: 0, requiresMaterializationForCompression: false, expectedCompressedLength: -1);
+                return new ColumnSpan(_definition, Category, empty, isOmitted: _definition.HasDefault, useRunLengthEncoding: false, uncompressedLength: 0, isPooled: false, dataLength: -1);
             }
 
             // When every value equals the column default, no payload is written and singleValue
             // tells the reader to use the default.
             if (IsDefaultColumn())
             {
-                return new ColumnSpan(_definition, Category, precomputed: Array.Empty<byte>(), singleValue: true, runLengthEncoded: false, uncompressedLength: 0, requiresMaterializationForCompression: false, expectedCompressedLength: -1);
+                return new ColumnSpan(_definition, Category, data: Array.Empty<byte>(), isOmitted: true, useRunLengthEncoding: false, uncompressedLength: 0, isPooled: false, dataLength: -1);
             }
 
             var type = EffectiveType;
@@ -135,24 +135,24 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
                     return new ColumnSpan(
                         _definition,
                         Category,
-                        precomputed: rleBytes,
-                        singleValue: false,
-                        runLengthEncoded: true,
+                        data: rleBytes,
+                        isOmitted: false,
+                        useRunLengthEncoding: true,
                         uncompressedLength: totalLength,
-                        requiresMaterializationForCompression: false,
-                        expectedCompressedLength: rleBytes.Length);
+                        isPooled: false,
+                        dataLength: rleBytes.Length);
                 }
 
                 return new ColumnSpan(
                     _definition,
                     Category,
-                    precomputed: null,
-                    singleValue: false,
-                    runLengthEncoded: false,
+                    data: null,
+                    isOmitted: false,
+                    useRunLengthEncoding: false,
                     uncompressedLength: totalLength,
-                    requiresMaterializationForCompression: false,
-                    expectedCompressedLength: totalLength,
-                    writeAction: destination =>
+                    isPooled: false,
+                    dataLength: totalLength,
+                    copyAction: destination =>
                     {
                         // Layout is the presence bitmap first, then the packed values. The
                         // destination is re-sliced so the values start right after the bitmap.
@@ -179,24 +179,24 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
                 return new ColumnSpan(
                     _definition,
                     Category,
-                    precomputed: encoded,
-                    singleValue: false,
-                    runLengthEncoded: true,
+                    data: encoded,
+                    isOmitted: false,
+                    useRunLengthEncoding: true,
                     uncompressedLength: uncompressedLength,
-                    requiresMaterializationForCompression: false,
-                    expectedCompressedLength: encoded.Length);
+                    isPooled: false,
+                    dataLength: encoded.Length);
             }
 
             return new ColumnSpan(
                 _definition,
                 Category,
-                precomputed: null,
-                singleValue: false,
-                runLengthEncoded: false,
+                data: null,
+                isOmitted: false,
+                useRunLengthEncoding: false,
                 uncompressedLength: uncompressedLength,
-                requiresMaterializationForCompression: false,
-                expectedCompressedLength: uncompressedLength,
-                writeAction: destination =>
+                isPooled: false,
+                dataLength: uncompressedLength,
+                copyAction: destination =>
                 {
                     if (_nullBitmap is not null)
                     {

@@ -157,7 +157,7 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
 
         // The header size depends on how many descriptors it holds, so it has to be computed with
         // the same hasMetadata value used to build the descriptor array.
-        int headerLength = MerBufHeader.CalculateLength(hasMetadata, isChunked: false);
+        int headerLength = MerBufHeader.CalculateLength(hasMetadata, hasPayload: false);
         int totalLength = headerLength + schemaSectionBytes.Length + dataBytesToEmit.Length + metadataBytes.Length;
         // This sum must equal what ValidateHeaderLengths recomputes from the descriptors'
         // uncompressed lengths, or a reader with length validation on will reject the buffer.
@@ -769,7 +769,7 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
     /// <summary>
     /// The reader-side counterpart of the plan category, derived from the definition alone so the
     /// writer's sort order can be rebuilt. Arrays and variable-width types always fall into
-    /// ComplexOrString, whether or not they have a default.
+    /// Variable, whether or not they have a default.
     /// </summary>
     private readonly record struct ColumnDescriptor
     {
@@ -780,8 +780,8 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
 
             bool isFixedWidth = !definition.IsArray && MerBufTypeHelper.IsFixedWidth(definition.Type);
             Category = definition.HasDefault
-                ? (isFixedWidth ? MerBufColumnCategory.FixedWithDefault : MerBufColumnCategory.ComplexOrString)
-                : (isFixedWidth ? MerBufColumnCategory.FixedNoDefault : MerBufColumnCategory.ComplexOrString);
+                ? (isFixedWidth ? MerBufColumnCategory.FixedWithDefault : MerBufColumnCategory.Variable)
+                : (isFixedWidth ? MerBufColumnCategory.FixedWithoutDefault : MerBufColumnCategory.Variable);
         }
 
         public MerBufColumnDefinition Definition { get; }
