@@ -15,13 +15,13 @@ internal static class LocalProductReleaseManifestMerBufSchemas
 			"LOCALPRODUCTRELEASEARTIFACTINFO",
 			new[]
 			{
-				Column("Platform", MerBufType.BT_UnicodeStringBC),
-				Column("Architecture", MerBufType.BT_UnicodeStringBC),
-				Column("PackageType", MerBufType.BT_UnicodeStringBC),
-				Column("PackageUri", MerBufType.BT_UnicodeStringBC),
-				Column("Sha256", MerBufType.BT_UnicodeStringBC),
-				Column("SignatureUri", MerBufType.BT_UnicodeStringBC, MerBufColumnOptions.IsNullable),
-				Column("IsRequired", MerBufType.BT_Boolean)
+				Column("Platform", MerBufType.String),
+				Column("Architecture", MerBufType.String),
+				Column("PackageType", MerBufType.String),
+				Column("PackageUri", MerBufType.String),
+				Column("Sha256", MerBufType.String),
+				Column("SignatureUri", MerBufType.String, MerBufColumnOptions.Nullable),
+				Column("IsRequired", MerBufType.Bool)
 			},
 			new Dictionary<string, MerBufType>(0),
 			new Dictionary<string, string>(0)),
@@ -30,28 +30,28 @@ internal static class LocalProductReleaseManifestMerBufSchemas
 			"LOCALPRODUCTRELEASEMANIFESTCONTAINER",
 			new[]
 			{
-				Column("ProductName", MerBufType.BT_UnicodeStringBC),
-				Column("ReleaseChannel", MerBufType.BT_UnicodeStringBC),
-				Column("Version", MerBufType.BT_UnicodeStringBC),
-				Column("MinimumSupportedVersion", MerBufType.BT_UnicodeStringBC),
-				Column("PublishedUtc", MerBufType.BT_TimestampBC),
-				Column("Artifacts", MerBufType.BT_Struct, isArray: true, structTypeName: "LocalProductReleaseArtifactInfo")
+				Column("ProductName", MerBufType.String),
+				Column("ReleaseChannel", MerBufType.String),
+				Column("Version", MerBufType.String),
+				Column("MinimumSupportedVersion", MerBufType.String),
+				Column("PublishedUtc", MerBufType.DateTimeOffset),
+				Column("Artifacts", MerBufType.Struct, isArray: true, structTypeName: "LocalProductReleaseArtifactInfo")
 			},
-			new Dictionary<string, MerBufType> { ["Artifacts"] = MerBufType.BT_Struct },
+			new Dictionary<string, MerBufType> { ["Artifacts"] = MerBufType.Struct },
 			new Dictionary<string, string> { ["Artifacts"] = "LocalProductReleaseArtifactInfo" }),
 		["LocaldJobDispatchCommand"] = new(
 			"LocaldJobDispatchCommand",
 			"LOCALDJOBDISPATCHCOMMAND",
 			new[]
 			{
-				Column("ProtocolVersion", MerBufType.BT_Int32),
-				Column("CommandId", MerBufType.BT_UnicodeStringBC),
-				Column("SourceUsdId", MerBufType.BT_Int64),
-				Column("TargetUsdId", MerBufType.BT_Int64),
-				Column("TargetId", MerBufType.BT_UnicodeStringBC),
-				Column("CommandType", MerBufType.BT_UnicodeStringBC),
-				Column("CommandPayloadJson", MerBufType.BT_UnicodeStringBC),
-				Column("QueuedAtUtc", MerBufType.BT_TimestampBC)
+				Column("ProtocolVersion", MerBufType.Int32),
+				Column("CommandId", MerBufType.String),
+				Column("SourceUsdId", MerBufType.Int64),
+				Column("TargetUsdId", MerBufType.Int64),
+				Column("TargetId", MerBufType.String),
+				Column("CommandType", MerBufType.String),
+				Column("CommandPayloadJson", MerBufType.String),
+				Column("QueuedAtUtc", MerBufType.DateTimeOffset)
 			},
 			new Dictionary<string, MerBufType>(0),
 			new Dictionary<string, string>(0))
