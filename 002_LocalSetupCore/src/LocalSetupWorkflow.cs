@@ -10,7 +10,7 @@ public sealed class LocalSetupWorkflow
 {
     /// <summary>
     /// 0 means success, and 3010 means success with a reboot pending, which is surfaced as
-    /// RebootRequired.
+    /// RequiresReboot.
     /// </summary>
     private static readonly int[] SuccessfulMsiExitCodes = [0, 3010];
     private readonly DataServiceManifestClient _manifestClient;
@@ -96,6 +96,6 @@ public sealed class LocalSetupWorkflow
             stagedPackage,
             installCommand,
             exitCode,
-            RebootRequired: exitCode == 3010);
+            RequiresReboot: exitCode == 3010);
     }
 }
