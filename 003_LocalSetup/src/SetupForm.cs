@@ -192,10 +192,24 @@ internal sealed class SetupForm : Form
         _detailLabel.ForeColor = _inkColor;
         panel.Controls.Add(_detailLabel);
 
-        _desktopShortcutCheckBox.Checked = true;
-        _startMenuCheckBox.Checked = true;
-        _startupCheckBox.Checked = true;
-        _launchAfterInstallCheckBox.Checked = true;
+        _desktopShortcutCheckBox.Checked = _options.CreateDesktopShortcut;
+        _startMenuCheckBox.Checked = _options.CreateStartMenuItems;
+        _startupCheckBox.Checked = _options.LaunchOnStartup;
+        _launchAfterInstallCheckBox.Checked = _options.LaunchAfterInstall;
+        _desktopShortcutCheckBox.Text = "Create a desktop shortcut";
+        _startMenuCheckBox.Text = "Add Start menu items";
+        _startupCheckBox.Text = "Launch on Windows startup";
+        _launchAfterInstallCheckBox.Text = "Launch SybeDex after setup";
+        var optionX = 28;
+        foreach (var checkBox in new[] { _desktopShortcutCheckBox, _startMenuCheckBox, _startupCheckBox, _launchAfterInstallCheckBox })
+        {
+            checkBox.Location = new Point(optionX, 322);
+            checkBox.Size = new Size(176, 24);
+            checkBox.Font = bodyFont;
+            checkBox.ForeColor = _inkColor;
+            Controls.Add(checkBox);
+            optionX += 176;
+        }
 
         _installButton.Text = "Install SybeDex";
         _installButton.Location = new Point(630, 350);
@@ -206,6 +220,16 @@ internal sealed class SetupForm : Form
         _installButton.FlatAppearance.BorderSize = 0;
         _installButton.Click += (_, _) => StartInstall();
         Controls.Add(_installButton);
+
+        _closeButton.Text = "Close";
+        _closeButton.Location = new Point(478, 350);
+        _closeButton.Size = new Size(142, 38);
+        _closeButton.BackColor = Color.White;
+        _closeButton.ForeColor = _deepTealColor;
+        _closeButton.FlatStyle = FlatStyle.Flat;
+        _closeButton.FlatAppearance.BorderColor = _borderColor;
+        _closeButton.Click += (_, _) => CloseOrCancel();
+        Controls.Add(_closeButton);
 
         AcceptButton = _installButton;
         _activityTimer.Interval = 140;
