@@ -103,7 +103,7 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
 
         public ColumnSpan BuildSpan(MerBufWriterContext context)
         {
-            // For an empty column, singleValue follows HasDefault so a reader can fall back to the
+            // For an empty column, isOmitted follows HasDefault so a reader can fall back to the
             // default.
             if (_values.Length == 0)
             {
@@ -111,7 +111,7 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
                 return new ColumnSpan(_definition, Category, empty, isOmitted: _definition.HasDefault, useRunLengthEncoding: false, uncompressedLength: 0, isPooled: false, dataLength: -1);
             }
 
-            // When every value equals the column default, no payload is written and singleValue
+            // When every value equals the column default, no payload is written and isOmitted
             // tells the reader to use the default.
             if (IsDefaultColumn())
             {
