@@ -230,8 +230,8 @@ namespace RalraRia.QuavoNia.MerBuf
                     Type structElementType = null;
 
                     // The column's own StructSchemaName takes precedence; the schema-level
-                    // StructColumnSchemas map is consulted only when no scalar struct schema was
-                    // set yet.
+                    // StructColumnSchemas map is consulted only when no struct or element schema
+                    // was set yet.
                     if (!string.IsNullOrWhiteSpace(column.StructSchemaName))
                     {
                         var resolved = ResolveRegisteredSchema(column.StructSchemaName);
@@ -248,9 +248,7 @@ namespace RalraRia.QuavoNia.MerBuf
                         }
                     }
 
-                    // For an array column this can overwrite an element schema set above, because
-                    // the guard only checks the scalar struct schema.
-                    if (structSchema == null && schema.StructColumnSchemas.TryGetValue(column.Name, out var schemaName) && !string.IsNullOrWhiteSpace(schemaName))
+                    if (structSchema == null && elementStructSchema == null && schema.StructColumnSchemas.TryGetValue(column.Name, out var schemaName) && !string.IsNullOrWhiteSpace(schemaName))
                     {
                         var resolved = ResolveRegisteredSchema(schemaName);
                         if (column.IsArray)

@@ -127,6 +127,31 @@ public class MerBufOptionsAndReaderTests
         var badHash = (byte[])good.Clone();
         badHash[28] ^= 0xFF;
         Assert.ThrowsAny<Exception>(() => Codec.Read(badHash));
+
+        // A string or binary array row whose element count outruns the bytes left.
+        byte[] element = [2, 0, 0, 0, (byte)'z', (byte)'q'];
+        foreach (var column in new[]
+        {
+            MerBufColumnData.FromArrayStrings(new MerBufColumnDefinition("sarr", MerBufType.String, MerBufColumnOptions.None, default, true), [["zq"]]),
+            MerBufColumnData.FromArrayBinary(new MerBufColumnDefinition("barr", MerBufType.Bytes, MerBufColumnOptions.None, default, true), [["zq"u8.ToArray()]]),
+        })
+        {
+            var badCount = Codec.Write(1, [column], new MerBufWriterOptions { IncludeSchemaSection = true, EnableSchemaCompression = false });
+            BinaryPrimitives.WriteInt32LittleEndian(badCount.AsSpan(badCount.AsSpan().IndexOf(element) - 4), int.MaxValue - 1);
+            Assert.Throws<InvalidOperationException>(() => Codec.Read(badCount));
+        }
+    }
+
+    [Fact]
+    public void UnvalidatedSchemaIsNotReusedForItsHeaderHash()
+    {
+        var withoutHashCheck = new MerBufReaderOptions { ValidateSchemaHash = false };
+        var genuine = Codec.Write(2, Columns(2, "genuine_"), new MerBufWriterOptions { IncludeSchemaSection = true });
+        var other = Codec.Write(2, Columns(2, "other_"), new MerBufWriterOptions { IncludeSchemaSection = true });
+        genuine.AsSpan(28, 8).CopyTo(other.AsSpan(28));
+
+        Assert.All(Codec.Read(other, withoutHashCheck).Columns, c => Assert.StartsWith("other_", c.Definition.Name));
+        Assert.All(Codec.Read(genuine, withoutHashCheck).Columns, c => Assert.StartsWith("genuine_", c.Definition.Name));
     }
 
     [Fact]

@@ -319,6 +319,8 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
             // Items of 32 bytes or fewer use stack space, and larger ones fall back to the heap.
             Span<byte> buffer = itemSize <= 32 ? stackalloc byte[32] : new byte[itemSize];
             var slot = buffer[..itemSize];
+            Span<byte> nextBuffer = itemSize <= 32 ? stackalloc byte[32] : new byte[itemSize];
+            var nextSlot = nextBuffer[..itemSize];
             var position = 0;
             Span<byte> varIntBuffer = stackalloc byte[5];
             var comparer = EqualityComparer<T>.Default;
@@ -326,14 +328,16 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
             {
                 var current = values[position++];
                 var runLength = 1u;
+                MerBufTypeHelper.WriteFixedValue(current, slot, type);
 
-                while (position < values.Length && comparer.Equals(values[position], current))
+                // Equal values join a run only when their bytes match too, so 0.0 and -0.0, or
+                // 1.0m and 1.00m, keep their own encodings.
+                while (position < values.Length && comparer.Equals(values[position], current) && WritesSameBytes(values[position], slot, nextSlot, type))
                 {
                     runLength++;
                     position++;
                 }
 
-                MerBufTypeHelper.WriteFixedValue(current, slot, type);
                 writer.Write(slot);
 
                 var encodedLength = VarInt.WriteUInt32(varIntBuffer, runLength);
@@ -354,6 +358,12 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
             }
 
             return true;
+        }
+
+        private static bool WritesSameBytes(T value, ReadOnlySpan<byte> encoded, Span<byte> scratch, MerBufType type)
+        {
+            MerBufTypeHelper.WriteFixedValue(value, scratch, type);
+            return scratch.SequenceEqual(encoded);
         }
 
         /// <summary>

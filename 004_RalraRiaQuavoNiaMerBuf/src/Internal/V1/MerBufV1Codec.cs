@@ -945,9 +945,9 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
         }
 
         var array = definitions.ToArray();
-        // The parsed schema is cached even when the hash was not validated, so a later read with
-        // validation off can get this array back for the same hash value.
-        if (expectedHash != 0)
+        // The parsed schema is cached only when it matches the header hash, so a later read with
+        // validation off gets back the schema that this hash stands for.
+        if (expectedHash != 0 && actualHash == expectedHash)
         {
             SchemaCache.TryAdd(expectedHash, array);
         }
@@ -1436,6 +1436,12 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
             }
 
             int count = checked((int)elementCount);
+            // Each element takes at least its 4-byte length, so a larger count cannot fit.
+            if ((storedSpan.Length - position) / 4 < count)
+            {
+                throw new InvalidOperationException($"Array column '{definition.Name}' is truncated while reading elements for row {row}.");
+            }
+
             var strings = new string?[count];
 
             for (int i = 0; i < count; i++)
@@ -1505,6 +1511,12 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
             }
 
             int count = checked((int)elementCount);
+            // Each element takes at least its 4-byte length, so a larger count cannot fit.
+            if ((storedSpan.Length - position) / 4 < count)
+            {
+                throw new InvalidOperationException($"Array column '{definition.Name}' is truncated while reading elements for row {row}.");
+            }
+
             var items = new byte[count][];
             for (int i = 0; i < count; i++)
             {
