@@ -22,7 +22,8 @@ public sealed class LocalSetupPackageStager
         LocalProductReleaseArtifact artifact,
         string stagingDirectory,
         IProgress<LocalSetupProgress>? progress = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        PackageSignatureTrust? signatureTrust = null)
     {
         Directory.CreateDirectory(stagingDirectory);
         // The file name comes from the URI, so a repeat download of the same release overwrites
@@ -65,6 +66,7 @@ public sealed class LocalSetupPackageStager
             packageStream.Position = 0;
             await PackageHashVerifier.EnsureSha256Async(packageStream, artifact.Sha256, cancellationToken);
             var signaturePath = await VerifySignatureIfConfiguredAsync(
+                signatureTrust ?? _signatureTrust,
                 artifact,
                 packageStream,
                 signatureFilePath,
@@ -97,13 +99,14 @@ public sealed class LocalSetupPackageStager
     /// required. Otherwise returns the path of the verified signature file, or throws.
     /// </summary>
     private async Task<string?> VerifySignatureIfConfiguredAsync(
+        PackageSignatureTrust? signatureTrust,
         LocalProductReleaseArtifact artifact,
         FileStream packageStream,
         string signatureFilePath,
         IProgress<LocalSetupProgress>? progress,
         CancellationToken cancellationToken)
     {
-        if (_signatureTrust is null)
+        if (signatureTrust is null)
         {
             return null;
         }
@@ -111,7 +114,7 @@ public sealed class LocalSetupPackageStager
         // A missing signature URI is fatal only when the trust demands a signature.
         if (artifact.SignatureUri is null)
         {
-            if (_signatureTrust.RequireSignature)
+            if (signatureTrust.RequireSignature)
             {
                 throw new InvalidOperationException("Downloaded SybeDex installer requires a signature URI.");
             }
@@ -144,7 +147,7 @@ public sealed class LocalSetupPackageStager
         await PackageSignatureVerifier.EnsureRsaSha256Async(
             packageStream,
             signatureFileStream,
-            _signatureTrust.PublicKeyPem,
+            signatureTrust.PublicKeyPem,
             cancellationToken);
 
         return signatureFilePath;

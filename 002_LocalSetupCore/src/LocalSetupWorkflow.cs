@@ -19,7 +19,7 @@ public sealed class LocalSetupWorkflow
 
     /// <summary>
     /// Collaborators left null are built here. The HTTP client is shared by manifest and download,
-    /// and signatureTrust is used only when the stager is created here.
+    /// and signatureTrust is used only when the stager is created here and the options carry none.
     /// </summary>
     public LocalSetupWorkflow(
         HttpClient httpClient,
@@ -71,7 +71,8 @@ public sealed class LocalSetupWorkflow
             artifact,
             options.PackageStagingDirectory,
             progress,
-            cancellationToken);
+            cancellationToken,
+            options.SignatureTrust);
         var installCommand = LocalSetupMsiCommandFactory.CreateInstallCommand(stagedPackage.FilePath, options.MsiOptions);
         progress?.Report(new LocalSetupProgress(
             Stage: "install",

@@ -70,6 +70,18 @@ public sealed class LocalSetupWorkflowTests : IDisposable
     }
 
     [Fact]
+    public async Task TrustInTheOptionsHoldsWhenTheWorkflowWasBuiltWithout()
+    {
+        using var fixture = new DataServiceFixture("2.0.5", null, "msi");
+        var trust = new PackageSignatureTrust(DataServiceFixture.DevelopmentPublicKey);
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new LocalSetupWorkflow(_http, null).InstallAsync(Options(fixture.Service.BaseUri, trust)));
+
+        Assert.Contains("requires a signature URI", error.Message);
+        Assert.Empty(Directory.EnumerateFiles(_staging));
+    }
+
+    [Fact]
     public async Task UnsignedPackageInstallsWhenAllowed()
     {
         using var fixture = new DataServiceFixture("2.0.2", null, "msi");
