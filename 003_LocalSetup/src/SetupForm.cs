@@ -381,6 +381,19 @@ internal sealed class SetupForm : Form
         Close();
     }
 
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        // Closing the window while an install runs asks for cancellation, as the Close button does,
+        // and keeps the form open for the handlers that the install still posts to it.
+        if (_isRunning && e.CloseReason == CloseReason.UserClosing)
+        {
+            e.Cancel = true;
+            CloseOrCancel();
+        }
+
+        base.OnFormClosing(e);
+    }
+
     private void ApplyProgress(LocalSetupProgress progress)
     {
         // Progress callbacks and the background task both call this from worker threads. The call
