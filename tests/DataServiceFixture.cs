@@ -31,7 +31,7 @@ internal sealed class DataServiceFixture : IDisposable
 
     public static string DevelopmentPrivateKey => File.ReadAllText(Path.Combine(RepositoryRoot, "stubs", "DataService", "dev-signing-key.pem"));
 
-    public static string DevelopmentPublicKey => File.ReadAllText(Path.Combine(RepositoryRoot, "003_LocalSetup", "SybeDex.UpdatePublicKey.pem"));
+    public static string DevelopmentPublicKey => File.ReadAllText(Path.Combine(RepositoryRoot, "LocalSetup", "SybeDex.UpdatePublicKey.pem"));
 
     public void Dispose()
     {
