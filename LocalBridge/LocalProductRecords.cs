@@ -1,11 +1,3 @@
-using System.Net.Http.Headers;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Formats.Tar;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace LocalBridge;
 
 /// <summary>
