@@ -98,7 +98,7 @@ public static class MerBuf
             throw new InvalidOperationException("Buffer too small to contain MerBuf header.");
         }
 
-        if (buffer[0] != 65 || buffer[1] != 75 || buffer[2] != 77)
+        if (!buffer.StartsWith(MerBufHeader.MagicBytes))
         {
             throw new InvalidOperationException("MerBuf magic mismatch.");
         }

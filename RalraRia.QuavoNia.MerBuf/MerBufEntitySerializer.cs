@@ -112,7 +112,7 @@ namespace RalraRia.QuavoNia.MerBuf
         /// </summary>
         /// <param name="entity">Entity instance to serialise.</param>
         /// <param name="schema">Schema describing the entity layout.</param>
-        /// <returns>Mer Buf document containing a single row derived from the entity.</returns>
+        /// <returns>MerBuf document containing a single row derived from the entity.</returns>
         public static MerBufDocument WriteSingle(object entity, MerBufEntitySchema schema)
         {
             if (entity == null)
@@ -135,7 +135,7 @@ namespace RalraRia.QuavoNia.MerBuf
         /// Reconstructs an entity instance from a MerBuf document using the provided schema.
         /// </summary>
         /// <typeparam name="T">The entity type.</typeparam>
-        /// <param name="document">Mer Buf document to decode.</param>
+        /// <param name="document">MerBuf document to decode.</param>
         /// <param name="schema">Schema describing the entity layout.</param>
         /// <returns>An entity instance populated from the document.</returns>
         public static T ReadSingle<T>(MerBufDocument document, MerBufEntitySchema schema) where T : class
@@ -1738,7 +1738,7 @@ namespace RalraRia.QuavoNia.MerBuf
 
                 if (AllowsNull(definition, propertyType))
                 {
-                    T? value = nullables.Length > 0 ? nullables[0] : (T?)null;
+                    T? value = nullables.Length > 0 ? nullables[0] : null;
                     return ConvertValueForProperty(propertyType, value);
                 }
 

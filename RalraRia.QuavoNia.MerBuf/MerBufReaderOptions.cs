@@ -3,7 +3,7 @@ using RalraRia.QuavoNia.MerBuf.Internal;
 namespace RalraRia.QuavoNia.MerBuf;
 
 /// <summary>
-/// Describes customisation knobs used when reading <see cref="MerBufFile"/> instances.
+/// Describes customisation knobs used when reading <see cref="MerBufDocument"/> instances.
 /// </summary>
 public sealed class MerBufReaderOptions
 {

@@ -1,7 +1,7 @@
 namespace RalraRia.QuavoNia.MerBuf;
 
 /// <summary>
-/// Describes customisation knobs used when building <see cref="MerBufFile"/> instances.
+/// Describes customisation knobs used when writing <see cref="MerBufDocument"/> instances.
 /// </summary>
 public sealed class MerBufWriterOptions
 {

@@ -80,7 +80,7 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
         private const string Magic = "AKM";
         private const int FixedLength = 36;
         private const int MagicLength = 3;
-        private static ReadOnlySpan<byte> MagicBytes => "AKM"u8;
+        internal static ReadOnlySpan<byte> MagicBytes => "AKM"u8;
 
         /// <summary>
         /// Example: with metadata but no payload, 36 + 3*12 = 72 bytes.
@@ -109,8 +109,7 @@ namespace RalraRia.QuavoNia.MerBuf.Internal
             }
 
             var offset = 0;
-            var magicBytes = MagicBytes;
-            magicBytes.CopyTo(destination);
+            MagicBytes.CopyTo(destination);
             offset += MagicLength;
             destination[offset] = (byte)version;
             offset += 1;

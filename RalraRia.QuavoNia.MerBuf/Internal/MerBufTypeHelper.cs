@@ -346,7 +346,7 @@ internal static class MerBufTypeHelper
                     int offsetMinutes = BinaryPrimitives.ReadInt32LittleEndian(source.Slice(8, 4));
                     // The offset must be in whole minutes and within ±14 hours, or DateTimeOffset
                     // throws.
-                    var value = new DateTimeOffset(ticks, TimeSpan.FromMinutes((long)offsetMinutes));
+                    var value = new DateTimeOffset(ticks, TimeSpan.FromMinutes(offsetMinutes));
                     return Unsafe.As<DateTimeOffset, T>(ref value);
                 }
             case MerBufType.TimeSpan:

@@ -396,14 +396,14 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
 
         ulong expectedTotalLength =
             (ulong)parsed.HeaderLength +
-            (ulong)parsed.Schema.CompressedLength +
-            (ulong)parsed.Data.CompressedLength +
+            parsed.Schema.CompressedLength +
+            parsed.Data.CompressedLength +
             metadataCompressed;
 
         ulong expectedUncompressedLength =
             (ulong)parsed.HeaderLength +
-            (ulong)parsed.Schema.UncompressedLength +
-            (ulong)parsed.Data.UncompressedLength +
+            parsed.Schema.UncompressedLength +
+            parsed.Data.UncompressedLength +
             metadataUncompressed;
 
         if (parsed.TotalLength != expectedTotalLength)
@@ -1775,7 +1775,7 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
         var nullable = new T?[(int)rowCount];
         for (int i = 0; i < rowCount; i++)
         {
-            nullable[i] = nullMask[i] ? values[i] : (T?)null;
+            nullable[i] = nullMask[i] ? values[i] : null;
         }
         return MerBufColumnData.FromNullableFixed(definition, nullable);
     }
