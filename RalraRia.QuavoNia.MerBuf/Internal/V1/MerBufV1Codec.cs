@@ -53,7 +53,6 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
         // Column plans are built before anything else because the run-length flag they report
         // decides the DataRle header flag and the data section flag.
         var (plans, hasRunLengthEncoding) = Measure(observer, "BuildColumnPlans", () => (BuildColumnPlans(document, context, out bool rle), rle));
-        bool outputDataRle = hasRunLengthEncoding;
 
         byte[] schemaBytes;
         byte[] schemaSectionBytes;
@@ -106,7 +105,7 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
             headerFlags |= MerBufHeaderFlags.SchemaLz4;
         }
 
-        if (outputDataRle)
+        if (hasRunLengthEncoding)
         {
             headerFlags |= MerBufHeaderFlags.DataRle;
         }
@@ -120,7 +119,7 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
 
         // The RLE flag applies to the whole data section as soon as any one column used run-length
         // encoding.
-        MerBufSectionFlags dataSectionFlags = outputDataRle ? MerBufSectionFlags.RunLengthEncoded : MerBufSectionFlags.None;
+        MerBufSectionFlags dataSectionFlags = hasRunLengthEncoding ? MerBufSectionFlags.RunLengthEncoded : MerBufSectionFlags.None;
 
         byte[] dataBytes = dataResult.Bytes;
         byte[] dataBytesToEmit = dataBytes;
@@ -574,7 +573,7 @@ internal sealed class MerBufV1Codec : IMerBufVersionCodec
     private static byte[] CompressLz4(ReadOnlySpan<byte> data)
     {
         byte[] compressed = new byte[LZ4Codec.MaximumOutputSize(data.Length)];
-        int encoded = LZ4Codec.Encode(data, compressed, K4os.Compression.LZ4.LZ4Level.L00_FAST);
+        int encoded = LZ4Codec.Encode(data, compressed, LZ4Level.L00_FAST);
         byte[] trimmed = new byte[encoded];
         Array.Copy(compressed, trimmed, encoded);
         return trimmed;
